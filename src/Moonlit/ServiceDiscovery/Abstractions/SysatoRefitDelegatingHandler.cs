@@ -79,4 +79,12 @@ public class SysatoRefitDelegatingHandler : DelegatingHandler
             request.RequestUri = uri;
         }
     }
+
+    /// <inheritdoc />
+    protected override void Dispose(bool disposing)
+    {
+        // The factory disposes the handler when its pipeline expires; the cache goes with it.
+        if (disposing) _memoryCache.Dispose();
+        base.Dispose(disposing);
+    }
 }
