@@ -51,8 +51,8 @@ public class SysatoRefitHttpContentSerializer : IHttpContentSerializer
             _logger.LogDebug("parse json text as "+typeof(T).FullName);
 
             // Camel-case naming lets the lowercase data field bind to the Data property of
-            // ApiWarper.
-            var result = JsonSerializer.Deserialize<ApiWarper<T>>(json, new JsonSerializerOptions()
+            // ApiWrapper.
+            var result = JsonSerializer.Deserialize<ApiWrapper<T>>(json, new JsonSerializerOptions()
             {
                 PropertyNamingPolicy = JsonNamingPolicy.CamelCase
             });
@@ -78,7 +78,7 @@ public class SysatoRefitHttpContentSerializer : IHttpContentSerializer
     /// Holds just Data, so the second parse drops the code, the message and any other envelope
     /// fields.
     /// </summary>
-    class ApiWarper<T>
+    class ApiWrapper<T>
     {
         public T Data { get; set; }
     }
